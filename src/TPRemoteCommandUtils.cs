@@ -843,22 +843,23 @@ namespace PFFileConversion
 
 			// assign default drive if we don't get one passed to us
 			uint driveMask = Win32.GetLogicalDrives();
-			if (sRequestedDrive == "" || (((driveMask >> (sRequestedDrive[0] - 'A')) & 0x01) == 0)) /* requested drive letter is not in use */
+			if (sRequestedDrive == "" || (((driveMask >> (sRequestedDrive[0] - 'A')) & 0x01) != 0)) /* requested drive letter is in use */
 			{
 				// abandoned 'A' and 'B'
-				driveMask >>= 1;
+				driveMask >>= 2;
 				sRequestedDrive = "";
 
+				// bit 0 is now cDrive; the first clear bit is a free letter
 				char cDrive = 'C';
-				while (driveMask > 0)
+				while (cDrive <= 'Z')
 				{
-					driveMask >>= 1;
-					cDrive++;
-					if((driveMask & 0x01) > 0)
+					if((driveMask & 0x01) == 0)
 					{
 						sRequestedDrive = cDrive.ToString();
 						break;
 					}
+					driveMask >>= 1;
+					cDrive++;
 				}
 				if (sRequestedDrive == "")
 				{
