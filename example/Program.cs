@@ -42,9 +42,9 @@ namespace Example
 				{
 					s += "    " + scan[sInstanceID].BusPath + "  " + scan[sInstanceID].ProductDescription + "\r\n";
 				}
-				if (Win32.GetChildDeviceIDFromDeviceID(sInstanceID) != "")
+				USBMassSorageDevice dev = new USBMassSorageDevice(scan.Contains(sInstanceID) ? scan[sInstanceID].ProductDescription : sInstanceID, sInstanceID);
+				if (dev.DevicePath != "")
 				{
-					USBMassSorageDevice dev = new USBMassSorageDevice(scan.Contains(sInstanceID) ? scan[sInstanceID].ProductDescription : sInstanceID, sInstanceID);
 					if (dev.DriveLetter == "")
 					{
 						dev.AssignDriveLetter("");

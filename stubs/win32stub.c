@@ -322,7 +322,7 @@ DWORD QueryDosDevice(const char *name, char *buf, DWORD max)
 {
 	load();
 	for (int v = 0; v < nvol; v++)
-		if (strlen(vol[v].name) > 4 && same(vol[v].name + 4, name) && put(buf, max - 1, vol[v].nt, NULL))
+		if (strlen(vol[v].name) > 4 && same(vol[v].name + 4, name) && max > 1 && put(buf, max - 1, vol[v].nt, NULL))
 			return buf[strlen(buf) + 1] = 0, strlen(buf) + 2;
 	return fail(2);
 }
@@ -370,7 +370,7 @@ int GetDiskFreeSpaceEx(const char *path, uint64_t *available, uint64_t *total, u
 /* user32.dll: a window handle and a device-interface filter give a notification handle. */
 void *RegisterDeviceNotification(void *window, DWORD *filter, DWORD flags)
 {
-	if (!window || !filter || filter[1] != 5 || flags != 0) return errno = 87, NULL;
+	if (!window || !filter || filter[1] != 5) return errno = 87, NULL;
 	void *h = new_handle(NOTIFY, 0, NULL);
 	return h == INVALID ? NULL : h;
 }

@@ -24,7 +24,7 @@ public class JobTests
 	}
 
 	static string PathOf(string id, string guid) { return @"\\?\" + id.ToLower().Replace('\\', '#') + "#" + guid; }
-	static string Dev(string id, string parent) { return $"dev|{id}|{parent}|{{36fc9e60-c465-11cf-8056-444553540000}}\\{id.Length}|USB|Maker|{id} device"; }
+	static string Dev(string id, string parent) { return $"dev|{id}|{parent}|{{36fc9e60-c465-11cf-8056-444553540000}}\\{id}|USB|Maker|{id} device"; }
 	static string If(string id, string guid, string number = "") { return $"if|{id}|{guid}|{PathOf(id, guid)}|{number}"; }
 	static string Vol(string name, string number) { return $@"vol|\\?\Volume{{{name}}}\|\Device\{name}|/|{number}"; }
 
@@ -76,7 +76,7 @@ public class JobTests
 	public void DiskDeviceDriverKeys_KeyTheDiskByItsUsbDevicesDriverKey()
 	{
 		Machine(UsbTree);
-		string driverKey = "{36fc9e60-c465-11cf-8056-444553540000}\\" + Stick.Length;
+		string driverKey = "{36fc9e60-c465-11cf-8056-444553540000}\\" + Stick;
 		DiskDeviceDriverKeys disks = new DiskDeviceDriverKeys();
 		Assert.Equal(new[] { driverKey }, disks.Keys);
 		Assert.Equal(StickDisk, disks[driverKey].InstanceID);
