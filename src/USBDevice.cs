@@ -108,6 +108,7 @@ namespace PFFileConversion
 	{
 		private readonly USBHub	m_Hub;
 		private readonly int	m_nDevInst;
+		private USBHub			m_PortHub;
 
 		internal USBPort(USBHub hub, int nDevInst)
 		{
@@ -128,9 +129,12 @@ namespace PFFileConversion
 			get { return GetHub().DevicePath != ""; }
 		}
 
+		/// <summary>
+		/// Made once, as IsHub and the walk both ask for it.
+		/// </summary>
 		internal USBHub GetHub()
 		{
-			return new USBHub(m_nDevInst);
+			return m_PortHub ?? (m_PortHub = new USBHub(m_nDevInst));
 		}
 
 		/// <summary>
