@@ -36,7 +36,7 @@ namespace PFFileConversion
 		internal DeviceScan(Guid DeviceInterfaceClass)
 		{
 			IntPtr hDevInfo = Win32.SetupDiGetClassDevs(ref DeviceInterfaceClass, 0, IntPtr.Zero, SetupApiConstants.DIGCF_DEVICEINTERFACE | SetupApiConstants.DIGCF_PRESENT);
-			if(hDevInfo.ToInt32() == SetupApiConstants.INVALID_HANDLE_VALUE)
+			if(hDevInfo.ToInt64() == SetupApiConstants.INVALID_HANDLE_VALUE)
 			{
 				return;
 			}
@@ -69,6 +69,8 @@ namespace PFFileConversion
 					}
 					else
 					{
+						Marshal.FreeHGlobal(pDeviceInterfaceDetailData);
+						Win32.SetupDiDestroyDeviceInfoList(hDevInfo);
 						throw new Exception(Marshal.GetLastWin32Error().ToString());
 					}
 				}
@@ -198,7 +200,7 @@ namespace PFFileConversion
 					SetupApiConstants.DIGCF_DEVICEINTERFACE | SetupApiConstants.DIGCF_PRESENT
 				);
 
-			if(hDevInfo.ToInt32() == SetupApiConstants.INVALID_HANDLE_VALUE)
+			if(hDevInfo.ToInt64() == SetupApiConstants.INVALID_HANDLE_VALUE)
 			{
 				return;
 			}
@@ -259,9 +261,10 @@ namespace PFFileConversion
 
 			                    // The entry is keyed by the parent's driver key, so the dictionary
 			                    // maps a USB device's software key to the disk beneath it. Two
-			                    // disks with the same parent give the same key, and Add then
-			                    // throws ArgumentException.
-			                    Add(device.BusDriverKey, device);
+			                    // disks with the same parent, as in a card reader, give the same
+			                    // key, and the first is kept.
+			                    if (!ContainsKey(device.BusDriverKey))
+				                    Add(device.BusDriverKey, device);
 		                    }
 						}
 					}
@@ -291,7 +294,7 @@ namespace PFFileConversion
 				SetupApiConstants.DIGCF_DEVICEINTERFACE | SetupApiConstants.DIGCF_PRESENT
 			);
 
-			if(hDevInfo.ToInt32() == SetupApiConstants.INVALID_HANDLE_VALUE)
+			if(hDevInfo.ToInt64() == SetupApiConstants.INVALID_HANDLE_VALUE)
 			{
 				return s;
 			}
@@ -682,6 +685,7 @@ namespace PFFileConversion
             m_RegisterDeviceNotificationHandle = Win32.RegisterDeviceNotification(hRecipient, pDevBroadcastDeviceInterfaceBuff, Win32.DEVICE_NOTIFY_WINDOW_HANDLE);
 			if (m_RegisterDeviceNotificationHandle == IntPtr.Zero)
 			{
+				Marshal.FreeHGlobal(pDevBroadcastDeviceInterfaceBuff);
 				throw new Exception(Marshal.GetLastWin32Error().ToString());
 			}
 
@@ -737,12 +741,14 @@ namespace PFFileConversion
 		}
 
 		/// <summary>
-		/// The mass-storage fields stay null here, whereas the parameterless constructor sets them
+		/// The drive letter starts empty, as AssignDriveLetter and GetFreeSpace test it against "";
+		/// the other mass-storage fields stay null, whereas the parameterless constructor sets them
 		/// to empty strings.
 		/// </summary>
 		public USBMassSorageDevice(USBDevice dev)
 			: base(dev.DeviceID, dev.HardwareKey, dev.SoftwareKey, dev.DeviceSetupClass, dev.Manufacturer, dev.ProductDescription, dev.SerialNumber, dev.BusPath, dev.HubDevicePath)
 		{
+			m_sDriveLetter = "";
 		}
 
 		public string Name
@@ -865,6 +871,7 @@ namespace PFFileConversion
 				{
 					System.Windows.Forms.MessageBox.Show("There are no free drive letters on you computer, so this wizard cannot access your TalkingPEN.   Please free up at least one drive letter, then re-run this program.");
 					System.Windows.Forms.Application.Exit();
+					return false;
 				}
 			}
 
@@ -885,8 +892,16 @@ namespace PFFileConversion
 		public bool RemoveDriveLetter()
 		{
 			// DeleteVolumeMountPoint takes the mount point with a trailing backslash, for example
-			// "E:\".
-			return Win32.DeleteVolumeMountPoint(m_sDriveLetter + ":\\");
+			// "E:\". A letter that AssignDriveLetter mapped with DefineDosDevice is no mount point,
+			// so that mapping is removed with DefineDosDevice.
+			if(Win32.DeleteVolumeMountPoint(m_sDriveLetter + ":\\")
+				|| Win32.DefineDosDevice(Win32.DDD_REMOVE_DEFINITION, m_sDriveLetter + ":", m_sUSBSTORDevicePath))
+			{
+				m_sDriveLetter = "";
+				return true;
+			}
+
+			return false;
 		}
 
 		public ulong GetFreeSpace()

@@ -336,11 +336,13 @@ DWORD GetLogicalDrives(void)
 	return mask;
 }
 
+/* Flag 2, DDD_REMOVE_DEFINITION, removes the letter's mapping if it leads to target (or any, for NULL). */
 int DefineDosDevice(DWORD flags, const char *name, const char *target)
 {
 	load();
 	int d = drive(name);
-	if (d < 0 || !target || !*target) return fail(87);
+	if (d >= 0 && flags & 2 && letter[d][0] && (!target || same(letter[d], target))) return letter[d][0] = 0, 1;
+	if (d < 0 || flags & 2 || !target || !*target) return fail(flags & 2 ? 2 : 87);
 	snprintf(letter[d], LEN, "%s", target);
 	return 1;
 }
@@ -349,7 +351,8 @@ int DeleteVolumeMountPoint(const char *mount_point)
 {
 	load();
 	int d = drive(mount_point);
-	if (d < 0 || !letter[d][0]) return fail(4390);	/* ERROR_NOT_A_REPARSE_POINT */
+	if (d < 0 || strncasecmp(letter[d], "\\\\?\\Volume", 10))
+		return fail(4390);	/* ERROR_NOT_A_REPARSE_POINT: a letter that DefineDosDevice made is no mount point */
 	letter[d][0] = 0;
 	return 1;
 }

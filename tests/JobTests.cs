@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using PFFileConversion;
@@ -75,7 +76,7 @@ public class JobTests
 	[Fact]
 	public void DiskDeviceDriverKeys_KeyTheDiskByItsUsbDevicesDriverKey()
 	{
-		Machine(UsbTree);
+		Machine(UsbTree.Concat(new[] { Dev(StickDisk + "1", Stick), If(StickDisk + "1", Disk, "7|2|0") }).ToArray());
 		string driverKey = "{36fc9e60-c465-11cf-8056-444553540000}\\" + Stick;
 		DiskDeviceDriverKeys disks = new DiskDeviceDriverKeys();
 		Assert.Equal(new[] { driverKey }, disks.Keys);
@@ -96,7 +97,10 @@ public class JobTests
 		Assert.Equal("Bus0/Hub1/Port0", scan[Stick].BusPath);
 		Assert.Equal(PathOf("USB\\HUB\\H", Hub), scan[Stick].HubDevicePath);
 		Assert.Equal("S1", scan[Stick].SerialNumber);
-		Assert.Equal("Bus0/Hub1/Port0", new USBMassSorageDevice(scan[Stick]).BusPath);
+		USBMassSorageDevice copy = new USBMassSorageDevice(scan[Stick]) { DevicePath = PathOf(StickDisk, Disk) };
+		Assert.Equal("Bus0/Hub1/Port0", copy.BusPath);
+		Assert.True(copy.AssignDriveLetter("E"));
+		Assert.Equal("E", copy.DriveLetter);
 		Assert.False(scan.Contains("USB\\HUB\\H"));
 		Machine(Array.FindAll(UsbTree, line => !line.Contains(Mouse)));
 		scan.Refresh();
@@ -136,7 +140,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void USBMassSorageDevice_FindsItsDiskAndVolume_AndADeviceWithoutDiskHasNone()
+	public void USBMassSorageDevice_FindsItsDiskVolumeAndLetter_AndADeviceWithoutDiskHasNone()
 	{
 		Machine(UsbTree);
 		USBMassSorageDevice stick = new USBMassSorageDevice("Stick", Stick);
@@ -149,6 +153,11 @@ public class JobTests
 		Assert.Equal("", mouse.DevicePath);
 		Assert.DoesNotContain(mouse.VolumeDevNumId, new DiskVolumeDeviceIDs().Keys);
 		Assert.Equal("", mouse.DriveLetter);
+		Machine(UsbTree.Concat(new[] { @"letter|F|\\?\Volume{S}\" }).ToArray());
+		stick.RefreshDeviceInfo();
+		Assert.Equal("F", stick.DriveLetter);
+		Assert.True(stick.RemoveDriveLetter());
+		Assert.Equal(0u, Win32.GetLogicalDrives() & 0x20);
 	}
 
 	[Theory]
@@ -164,6 +173,7 @@ public class JobTests
 		Assert.Equal(expected, stick.DriveLetter);
 		Assert.NotEqual(0UL, stick.GetFreeSpace());
 		Assert.True(stick.RemoveDriveLetter());
+		Assert.Equal("", stick.DriveLetter);
 		stick.RefreshDeviceInfo();
 		Assert.Equal("", stick.DriveLetter);
 		Assert.Throws<Exception>(() => stick.AssignDriveLetter("1"));
