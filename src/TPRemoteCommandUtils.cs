@@ -600,7 +600,6 @@ namespace PFFileConversion
 							DeviceIF.dbcc_size = (uint) Marshal.ReadInt32(m.LParam, 0);
 							DeviceIF.dbcc_devicetype = (uint) Marshal.ReadInt32(m.LParam, 4);
 							DeviceIF.dbcc_reserved = (uint) Marshal.ReadInt32(m.LParam, 8);
-							Marshal.OffsetOf(typeof(Win32.DEV_BROADCAST_DEVICEINTERFACE), "dbcc_name");
 		
 							// dbcc_name is a variable-length string stored inline at the end of
 							// the broadcast structure. Its address is therefore LParam plus the
