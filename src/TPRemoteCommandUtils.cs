@@ -47,24 +47,16 @@ namespace PFFileConversion
 			do
 			{
 				Win32.Device device = new Win32.Device();
-				Win32.SP_DEVINFO_DATA da = device.da;
-				Win32.SP_DEVICE_INTERFACE_DATA dia = device.dia;
-				Win32.SP_DEVICE_INTERFACE_DETAIL_DATA didd = device.didd;
-				Success = Win32.SetupDiEnumDeviceInterfaces(hDevInfo, IntPtr.Zero, ref DeviceInterfaceClass, MemberIndex, ref dia);
+				Success = Win32.SetupDiEnumDeviceInterfaces(hDevInfo, IntPtr.Zero, ref DeviceInterfaceClass, MemberIndex, ref device.dia);
 				if (Success)
 				{
 					int cbRequiredSize = 0;
-					Success = Win32.SetupDiGetDeviceInterfaceDetail(hDevInfo, ref dia, ref didd, SetupApiConstants.buffSize, ref cbRequiredSize, ref da);
+					Success = Win32.SetupDiGetDeviceInterfaceDetail(hDevInfo, ref device.dia, ref device.didd, SetupApiConstants.buffSize, ref cbRequiredSize, ref device.da);
 					if (Success)
 					{
 						StringBuilder sb = new StringBuilder(SetupApiConstants.buffSize);
-						Win32.SetupDiGetDeviceInstanceId(hDevInfo, ref da, sb, SetupApiConstants.buffSize, out cbRequiredSize);
+						Win32.SetupDiGetDeviceInstanceId(hDevInfo, ref device.da, sb, SetupApiConstants.buffSize, out cbRequiredSize);
 						device.InstanceID = sb.ToString();
-						// The locals passed by ref are stored back so the device keeps what the
-						// SetupAPI calls filled in.
-						device.da = da;
-						device.dia = dia;
-						device.didd = didd;
 						Add(device.InstanceID, device);
 					}
 					else
