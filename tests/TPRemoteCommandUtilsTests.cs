@@ -11,7 +11,7 @@ using Xunit;
 /// Each test describes its own machine to the stand-in (stubs/win32stub.c) and runs the
 /// library's own classes against it. The machine is process-wide, so the tests share one class.
 /// </summary>
-public class JobTests
+public class TPRemoteCommandUtilsTests
 {
 	const string HostController = "{3abf6f2d-71c4-462a-8a92-1e6861e6af27}", Hub = "{f18a0e88-c30c-11d0-8815-00a0c906bed8}";
 	const string UsbDevice = "{a5dcbf10-6530-11d2-901f-00c04fb951ed}", Disk = "{53f56307-b6bf-11d0-94f2-00a0c91efb8b}";
