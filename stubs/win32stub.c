@@ -173,9 +173,7 @@ static int devnode(DWORD inst) { return inst >= 1 && inst <= (DWORD) ndev ? (int
 void *SetupDiGetClassDevs(const GUID *g, const char *enumerator, void *parent, DWORD flags)
 {
 	load();
-	int d = enumerator ? find_dev(enumerator) : -1;
-	if (enumerator && d < 0) return errno = 0xE000020B, INVALID;	/* ERROR_NO_SUCH_DEVINST */
-	return new_handle(SET, d, NULL);
+	return new_handle(SET, 0, NULL);
 }
 
 int SetupDiEnumDeviceInterfaces(void *h, void *da, const GUID *g, DWORD index, SPDATA *dia)
@@ -183,7 +181,7 @@ int SetupDiEnumDeviceInterfaces(void *h, void *da, const GUID *g, DWORD index, S
 	int set = of(h, SET);
 	if (!set) return fail(6);
 	for (int i = 0; i < nitf; i++)
-		if (!memcmp(&itf[i].guid, g, sizeof *g) && (handle[set].a < 0 || handle[set].a == itf[i].dev) && !index--) {
+		if (!memcmp(&itf[i].guid, g, sizeof *g) && !index--) {
 			dia->guid = *g, dia->n = 1, dia->reserved = i + 1;	/* SPINT_ACTIVE */
 			return 1;
 		}
